@@ -442,7 +442,7 @@ namespace Esp8266Driver
                                 });
                             }
                             write(build(msg, 0, (byte)Esp8266Message.Command.C_INTERNAL, 
-                                (byte)Esp8266Message.Internal.I_PONG, 255, false).Set(""));
+                                (byte)Esp8266Message.Internal.I_PING_RESPONSE, 255, false).Set(""));
                         }
                         else if (command == (byte)Esp8266Message.Command.C_INTERNAL &&
                             type == (byte)Esp8266Message.Internal.I_TIME)

@@ -302,7 +302,7 @@ namespace Esp8266Driver
         }
 
         #region CommandType
-        public enum CommandType  
+        public enum Command
         {
             C_PRESENTATION = 0, 
             C_SET = 1, 
@@ -352,7 +352,7 @@ namespace Esp8266Driver
         #endregion
 
         #region Internal Types
-        public enum InternalType  { 
+        public enum Internal { 
             I_ID_REQUEST = 0, 
             I_ID_RESPONSE = 1, 
             I_PING = 2, 

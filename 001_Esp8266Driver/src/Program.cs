@@ -17,6 +17,7 @@ namespace Esp8266Driver
         private bool _connected;
         private bool _isRunning;
         private System.Threading.Thread _workerTask = null, _cleanerTask = null;
+        private System.Net.Sockets.TcpListener tcpListener = null;
         public List<GenericDriver.DriverPropertyChangedData> QueueSend = new List<GenericDriver.DriverPropertyChangedData>();
 
         #endregion
@@ -227,9 +228,13 @@ namespace Esp8266Driver
                 SystemLogger.Logger.Instance.WriteToLog(new SystemLogger.LogEntry { Domain = this.Domain, Level = SystemLogger.Logger.LogLevel.info, Description = "ESP8266 Disconnect" });
             }
             _isRunning = false;
+            if (tcpListener != null)
+            {
+                tcpListener.Stop();
+            }
             try
             {
-                for (int i = 0; i < this.ClientList.Count; i++)
+                for (int i = this.ClientList.Count - 1; i >= 0; i--)
                 {
                     ClientHandler value = (ClientHandler)this.ClientList[i];
                     value.StopRead();
@@ -290,7 +295,6 @@ namespace Esp8266Driver
         {
             Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
             int n = 0;
-            System.Net.Sockets.TcpListener tcpListener = null;
             while (n < 5)
             {
                 try
@@ -431,7 +435,7 @@ namespace Esp8266Driver
         {
             if (DriverPropertyChangedEvent != null)
             {
-                if (message.Msg.Header.Command == (byte)Esp8266Message.Command.SET)
+                if (message.Msg.Header.Command == (byte)Esp8266Message.Command.C_SET)
                 {
                     GenericDriver.Module module = GetModule(message.Msg.Header.Sender, message.Msg.Header.Sensor);
                     if (module != null)
@@ -1076,9 +1080,9 @@ namespace Esp8266Driver
                         }
                     }
                 }
-                else if (message.Msg.Header.Command == (byte)Esp8266Message.Command.INTERNAL)
+                else if (message.Msg.Header.Command == (byte)Esp8266Message.Command.C_INTERNAL)
                 {
-                    if (message.Msg.Header.Type == (byte)Esp8266Message.DataType.I_BATTERY_LEVEL)
+                    if (message.Msg.Header.Type == (byte)Esp8266Message.Internal.I_BATTERY_LEVEL)
                     {
                         foreach (var module in GenericDriver.Modules.Instance.ModuleList)
                         {

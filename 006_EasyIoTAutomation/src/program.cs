@@ -4,7 +4,6 @@ using EasyIoT.Automation;
 using System.Net.Sockets;
 using EasyIoT.Driver;
 using System.Threading;
-using Magnum.Collections;
 using EasyIoT.Common;
 
 namespace EasyIoT.Automation

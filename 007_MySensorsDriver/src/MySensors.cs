@@ -30,6 +30,16 @@ namespace MySensorsDriver
         private const Byte NODE_SENSOR_ID = 0xFF;
         private const String MYSENSOR_CONFIG_FILE = "MysensorsConfig.xml";
         private const String CONFIG = "config";
+        private const Byte PRESENTATION = (Byte)MyMessage.CommandType.C_PRESENTATION;
+        private const Byte SET_VARIABLE_VALUE = (Byte)MyMessage.CommandType.C_SET;
+        private const Byte REQ = (Byte)MyMessage.CommandType.C_REQ;
+        private const Byte INTERNAL = (Byte)MyMessage.CommandType.C_INTERNAL;
+        private const Byte I_BATTERY_LEVEL = (Byte)MyMessage.InternalType.I_BATTERY_LEVEL;
+        private const Byte I_TIME = (Byte)MyMessage.InternalType.I_TIME;
+        private const Byte I_ID_REQUEST = (Byte)MyMessage.InternalType.I_ID_REQUEST;
+        private const Byte I_ID_RESPONSE = (Byte)MyMessage.InternalType.I_ID_RESPONSE;
+        private const Byte I_FIND_PARENT = (Byte)MyMessage.InternalType.I_PING;
+        private const Byte I_FIND_PARENT_RESPONSE = (Byte)MyMessage.InternalType.I_PING_ACK;
         
         private MySensorsSettings _settings;
         private NodeConfig nc;
