@@ -9,7 +9,7 @@ namespace EasyIoT.Automation
 {
     public class ScriptingInstance : ProgramBase
     {
-        private const string ESP8266_IP_ADDRESS = "192.168.1.15";
+        private static readonly string ESP8266_IP_ADDRESS = Environment.GetEnvironmentVariable("ESP8266_IP_ADDRESS") ?? "192.168.1.15";
 
         public void Setup()
         {
