@@ -60,7 +60,10 @@ namespace Esp8266Driver
         {
             try
             {
-                _esp.ClientList.Remove(this);
+                if (!_esp.ClientList.Remove(this))
+                {
+                    return;
+                }
                 _esp.DisconenctNode(NodeId);
                 for (int i = 0; _workerTask != null && i < 20 && _workerTask.IsAlive; i++)
                 { 
