@@ -294,7 +294,7 @@ namespace Esp8266Driver
                                         {
                                             Logger.Instance.WriteToLog(new LogEntry
                                             {
-                                                Domain = "MySensors",
+                                                Domain = "Esp8266",
                                                 Level = Logger.LogLevel.DEBUG,
                                                 Description = "Send address:" + val.Address + ", property:" + val.Property +
                                                 ", value:" + val.Value
@@ -659,7 +659,7 @@ namespace Esp8266Driver
                 {
                     Domain = "Esp8266",
                     Level = Logger.LogLevel.DEBUG,
-                    Description = "Tx:" + BitConverter.ToString(msg.Bytemsg)
+                    Description = "Tx:" + BitConverter.ToString(message.MessageToByteArray(), 0, len)
                 });
                 Logger.Instance.WriteToLog(new LogEntry
                 {
