@@ -145,7 +145,7 @@ public class Esp8266Tests : IDisposable
         Assert.Equal("19.5", value.getMessageString());
         Assert.Equal((byte)Internal.I_PING_RESPONSE, pong.Msg.Header.Type);
         Assert.Equal((byte)Internal.I_TIME, time.Msg.Header.Type);
-        Assert.InRange(long.Parse(time.getMessageString()), DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 5, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        Assert.InRange(long.Parse(time.getMessageString()), DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 5, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 1);
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using EasyIoT.Host;
 using GenericDriver;
@@ -61,11 +62,11 @@ static class TestHost
     }
 
     /// <summary>
-    /// Types one command and returns the last line printed, the answer.
+    /// Types one command and returns its answer: the last line printed that is not a log line.
     /// </summary>
     public static string Type(this Host host, string line)
     {
-        return Capture(() => host.Command(line)).TrimEnd().Split('\n').Last().Trim();
+        return Capture(() => host.Command(line)).TrimEnd('\r', '\n').Split('\n').Select(l => l.Trim()).Last(l => !Regex.IsMatch(l, @"^\d\d:\d\d:\d\d\.\d{3} "));
     }
 
     public static Module AddModule(string domain, string address, Module.DeviceTypes type, params string[] properties)
