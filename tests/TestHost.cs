@@ -66,7 +66,7 @@ static class TestHost
     /// </summary>
     public static string Type(this Host host, string line)
     {
-        return Capture(() => host.Command(line)).TrimEnd('\r', '\n').Split('\n').Select(l => l.Trim()).Last(l => !Regex.IsMatch(l, @"^\d\d:\d\d:\d\d\.\d{3} "));
+        return Capture(() => host.Command(line)).Split('\n').SkipLast(1).Select(l => l.Trim()).Last(l => !Regex.IsMatch(l, @"^\d\d:\d\d:\d\d\.\d{3} "));
     }
 
     public static Module AddModule(string domain, string address, Module.DeviceTypes type, params string[] properties)
