@@ -80,8 +80,9 @@ namespace EasyIoT.Host
         }
 
         /// <summary>
-        /// The change path: the module (created on first use) takes the value, a change that does
-        /// not come from a driver goes to the driver that owns the domain, and the handlers run.
+        /// The change path: the module (created on first use) takes the value and the module list is
+        /// saved, a change that does not come from a driver goes to the driver that owns the domain,
+        /// and the handlers run.
         /// </summary>
         public void Change(DriverPropertyChangedData data, bool toDriver)
         {
@@ -101,6 +102,7 @@ namespace EasyIoT.Host
                     module.Properties.Add(parameter);
                 }
                 parameter.Value = data.Value;
+                Modules.Instance.SaveModules();
             }
             DriverInterface driver = Drivers.Find(d => d.Domain == data.Domain);
             if (toDriver && driver != null)
