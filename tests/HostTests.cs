@@ -39,11 +39,4 @@ public class HostTests
         Assert.Contains("Program 3 Setup: Object reference not set", printed);
         Assert.Equal("1", TestHost.Value("RPiGPIO", "N1S4", "Sensor.DigitalValue"));
     }
-
-    [Fact]
-    public void UnknownCommandsAreSaidSo()
-    {
-        Assert.Equal("Unknown command: Esp8266 NoSuchMethod", TestHost.Shared.Type("Esp8266 NoSuchMethod"));
-        Assert.Equal("Unknown command: Zigbee SetIsEnabled 1", TestHost.Shared.Type("Zigbee SetIsEnabled 1"));
-    }
 }

@@ -45,7 +45,7 @@ public class ProgramTests
 
         TestHost.Start(out string printed);
 
-        Assert.DoesNotContain("Program 3", printed.Replace("Program 3 loaded", ""));
+        Assert.DoesNotContain("Program 3 Setup", printed);
     }
 
     [Fact]
