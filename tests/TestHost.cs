@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using EasyIoT.Common;
 using EasyIoT.Host;
 using GenericDriver;
 
@@ -79,8 +80,8 @@ static class TestHost
 
     public static string Value(string domain, string address, string property)
     {
-        Module module = Modules.Instance.ModuleList.Find(m => m.Domain == domain && m.Address == address);
-        return module == null || module.FindProperty(property) == null ? null : module.FindProperty(property).Value;
+        ModuleParameter parameter = new ModuleHelper().GetProperty(domain, address, property);
+        return parameter == null ? null : parameter.Value;
     }
 
     public static bool WaitFor(Func<bool> condition, int milliseconds = 3000)
