@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
@@ -33,6 +35,7 @@ public class Esp8266Tests : IDisposable
     public void DisablingStopsTheServerAndEveryClient()
     {
         Assert.Equal("1", host.Type("Esp8266 GetIsEnabled"));
+        Assert.Equal("1", host.Type("Esp8266 SetIsEnabled 1"));
         using EspNode first = new EspNode(), second = new EspNode();
         Thread.Sleep(200);
 
@@ -54,6 +57,11 @@ public class Esp8266Tests : IDisposable
         Assert.Equal("", host.Type("Esp8266 SetPort forty"));
         Assert.Equal("40000", host.Type("Esp8266 GetPort"));
         Assert.Equal("65535", host.Type("Esp8266 SetPort 70000"));
+
+        using TcpListener busy = new TcpListener(IPAddress.Any, 40002);
+        busy.Start();
+        host.Type("Esp8266 SetPort 40002");
+        Assert.Equal("0", host.Type("Esp8266 GetIsEnabled"));
     }
 
     [Fact]
@@ -117,13 +125,12 @@ public class Esp8266Tests : IDisposable
         TestHost.AddModule("Esp8266", "N3S1", Types.binary, "Sensor.DigitalValue");
         using EspNode node = new EspNode();
 
-        node.Send(3, Command.C_SET, (byte)DataType.V_TEMP, 0, "21.5");
-        node.Send(3, Command.C_SET, (byte)DataType.V_TEMP, 1, "22");
-        node.Send(3, Command.C_INTERNAL, (byte)Internal.I_BATTERY_LEVEL, 0xFF, "87");
+        node.Send(3, Command.C_SET, (byte)DataType.V_TEMP, 0, "21.5 °C");
+        node.Write(EspNode.Frame(3, Command.C_SET, (byte)DataType.V_TEMP, 1, "22").Concat(EspNode.Frame(3, Command.C_INTERNAL, (byte)Internal.I_BATTERY_LEVEL, 0xFF, "87")).ToArray());
 
         Assert.True(TestHost.WaitFor(() => TestHost.Value("Esp8266", "N3S1", "Status.Battery") == "87"));
         Assert.Equal("87", TestHost.Value("Esp8266", "N3S0", "Status.Battery"));
-        Assert.Equal("21.5", TestHost.Value("Esp8266", "N3S0", "Sensor.Temperature"));
+        Assert.Equal("21.5 °C", TestHost.Value("Esp8266", "N3S0", "Sensor.Temperature"));
         Assert.Null(TestHost.Value("Esp8266", "N3S1", "Sensor.Temperature"));
     }
 
@@ -156,6 +163,7 @@ public class Esp8266Tests : IDisposable
         node.Send(5, Command.C_INTERNAL, (byte)Internal.I_PING, 0xFF);
         node.Receive();
 
+        host.Command("set Esp8266 5S0 Sensor.DigitalValue 1");
         host.Command("set Esp8266 N5S0 Sensor.DigitalValue 1");
         Esp8266Message command = node.Receive();
 

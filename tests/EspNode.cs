@@ -36,7 +36,7 @@ sealed class EspNode : IDisposable
     }
 
     /// <summary>
-    /// The driver takes one frame each time data arrives, so the node leaves it time for each.
+    /// The node leaves the driver time to handle what it wrote.
     /// </summary>
     public void Write(byte[] frame)
     {

@@ -29,6 +29,7 @@ namespace Esp8266Driver
         private Esp8266 _esp;
         private Esp8266Message msg;
         private byte[] _rxBuffer;
+        private object _rxLock = new object();
 
 
 
@@ -64,8 +65,10 @@ namespace Esp8266Driver
                 {
                     return;
                 }
+                _isRunning = false;
+                _stopWaitHandle.Set();
                 _esp.DisconenctNode(NodeId);
-                for (int i = 0; _workerTask != null && i < 20 && _workerTask.IsAlive; i++)
+                for (int i = 0; _workerTask != null && _workerTask != Thread.CurrentThread && i < 20 && _workerTask.IsAlive; i++)
                 { 
                     Thread.Sleep(50);
                 }
@@ -89,7 +92,7 @@ namespace Esp8266Driver
                     bytesRead = networkStream.EndRead(ar);
                     if (bytesRead > 0)
                     {
-                        lock (_rxBuffer)
+                        lock (_rxLock)
                         {
                             _rxBuffer = _rxBuffer.Concat(buffer.Take(bytesRead)).ToArray();
                         }
@@ -286,7 +289,7 @@ namespace Esp8266Driver
                                 for (int j = 0; j < _esp.QueueSend.Count; j++)
                                 {
                                     val = (DriverPropertyChangedData)_esp.QueueSend[j];
-                                    if (Esp8266.GetSensor(val.Address).NodeId == NodeId)
+                                    if (Esp8266.GetSensor(val.Address)?.NodeId == NodeId)
                                     {
                                         _esp.QueueSend.RemoveAt(j);
                                         j--;
@@ -309,7 +312,7 @@ namespace Esp8266Driver
                     if (i == 0)
                     {   //Receive
                         _receiveWaitHandle.Reset();
-                        lock (_rxBuffer)
+                        lock (_rxLock)
                         {
                             if (_rxBuffer.Length > 0)
                             {
@@ -355,6 +358,7 @@ namespace Esp8266Driver
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                StopRead();
             }
         }
 
@@ -373,8 +377,10 @@ namespace Esp8266Driver
                         ", crc: " + msg.Msg.Header.Crc + "(" + (msg.IsCRCOk() ? "OK" : "Error") +")"
                     });
                 }
+                int used = 1;
                 if (msg.IsCRCOk())
                 {
+                    used = msg.Msg.Header.Length + 9;
                     byte command = msg.Msg.Header.Command;
                     byte type = msg.Msg.Header.Type;
                     ushort sender = msg.Msg.Header.Sender;
@@ -627,7 +633,9 @@ namespace Esp8266Driver
                     }
 
                 }
-                msg.Bytemsg = msg.Bytemsg.Skip(1).ToArray();
+                msg.Bytemsg = msg.Bytemsg.Skip(used).ToArray();
+                // The next frame may already be in the buffer.
+                _receiveWaitHandle.Set();
             }
         }
 

@@ -112,15 +112,15 @@ namespace Esp8266Driver
         {
             // Text is cut to the 119-byte payload area; the byte-typed loop counters stay below
             // 255 and cannot wrap.
-            Msg.header.Length = (byte)(value.Length > 119 ? 119 : value.Length);
+            byte[] bytes = Encoding.UTF8.GetBytes(value);
+            Msg.header.Length = (byte)(bytes.Length > 119 ? 119 : bytes.Length);
             Msg.header.PayloadType = 0;
             fixed (byte* ptr = &Msg.data.FixedElementField)
             {
                 for (byte i = 0; i < Msg.header.Length; i++)
                 {
-                    // Each char keeps only its low 8 bits, so only characters up to U+00FF
-                    // round-trip.
-                    ptr[i] = (byte)value[i];
+                    // The text goes as UTF-8, which getMessageString decodes.
+                    ptr[i] = bytes[i];
                 }
                 // Bytes after the text are zeroed so nothing from an earlier, longer payload
                 // remains in the buffer.
@@ -185,11 +185,10 @@ namespace Esp8266Driver
                     fixed (byte* ptr = &Msg.data.FixedElementField)
                     {
                         int textLength = PayloadLength(Msg.header.Length);
-                        // The buffer is one byte longer than the text, and Substring then trims
-                        // the result back to textLength characters.
-                        byte[] bytes = new byte[textLength + 1];
+                        // The length counts UTF-8 bytes, so a multi-byte character gives one char.
+                        byte[] bytes = new byte[textLength];
                         Marshal.Copy((IntPtr)ptr, bytes, 0, textLength);
-                        result = Encoding.UTF8.GetString(bytes, 0, bytes.Length).Substring(0, textLength);
+                        result = Encoding.UTF8.GetString(bytes, 0, bytes.Length);
                     }
                     break;
                 case 1:

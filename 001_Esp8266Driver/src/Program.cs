@@ -18,6 +18,7 @@ namespace Esp8266Driver
         private bool _isRunning;
         private System.Threading.Thread _workerTask = null, _cleanerTask = null;
         private System.Net.Sockets.TcpListener tcpListener = null;
+        private AutoResetEvent _listenWaitHandle = new AutoResetEvent(false);
         public List<GenericDriver.DriverPropertyChangedData> QueueSend = new List<GenericDriver.DriverPropertyChangedData>();
 
         #endregion
@@ -170,7 +171,7 @@ namespace Esp8266Driver
             }
             catch (Exception ex)
             {
-                SystemLogger.Logger.Instance.WriteToLog(new SystemLogger.LogEntry { Domain = this.Domain, Level = SystemLogger.Logger.LogLevel.error, Description = ex.Message + "/n" + ex.StackTrace });
+                SystemLogger.Logger.Instance.WriteToLog(new SystemLogger.LogEntry { Domain = this.Domain, Level = SystemLogger.Logger.LogLevel.error, Description = ex.Message + "\n" + ex.StackTrace });
             }
             return result;
         }
@@ -185,13 +186,14 @@ namespace Esp8266Driver
                 {
                     Settings = (Esp8266Settings)xmlSerializer.Deserialize(reader);
                 }
-                catch
-                { }
-                reader.Close();
+                finally
+                {
+                    reader.Close();
+                }
             }
             catch (Exception ex)
             {
-                SystemLogger.Logger.Instance.WriteToLog(new SystemLogger.LogEntry { Domain = this.Domain, Level = SystemLogger.Logger.LogLevel.error, Description = ex.Message + "/n" + ex.StackTrace });
+                SystemLogger.Logger.Instance.WriteToLog(new SystemLogger.LogEntry { Domain = this.Domain, Level = SystemLogger.Logger.LogLevel.error, Description = ex.Message + "\n" + ex.StackTrace });
             }
         }
 
@@ -205,6 +207,10 @@ namespace Esp8266Driver
 
         private bool connect()
         {
+            if (_isRunning)
+            {
+                return true;
+            }
             if (Settings.DebugMode)
             {
                 SystemLogger.Logger.Instance.WriteToLog(new SystemLogger.LogEntry { Domain = this.Domain, Level = SystemLogger.Logger.LogLevel.info, Description = "ESP8266 Connect" });
@@ -216,6 +222,7 @@ namespace Esp8266Driver
             }
             _workerTask = new Thread(new ThreadStart(this.workerThread));
             _workerTask.Start();
+            _listenWaitHandle.WaitOne();
             _cleanerTask = new Thread(new ThreadStart(this.cleanerThread));
             _cleanerTask.Start();
             return _isRunning;
@@ -310,6 +317,11 @@ namespace Esp8266Driver
                     Thread.Sleep(10);
                 }
             }
+            if (tcpListener == null)
+            {
+                _isRunning = false;
+            }
+            _listenWaitHandle.Set();
             if (Settings.DebugMode)
             {
                 SystemLogger.Logger.Instance.WriteToLog(new SystemLogger.LogEntry { Domain = this.Domain, Level = SystemLogger.Logger.LogLevel.info, Description = "Server Started" });
