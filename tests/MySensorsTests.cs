@@ -103,7 +103,7 @@ public class MySensorsTests : IDisposable
         node.Send(0xFF, Command.C_INTERNAL, (byte)Internal.I_ID_REQUEST, 0xFF);
         MyMessage answer = node.Receive();
         node.Send(2, Command.C_PRESENTATION, (byte)SensorType.S_TEMP, 0);
-        node.Send(2, Command.C_PRESENTATION, (byte)SensorType.S_LIGHT, 1);
+        node.Send(2, Command.C_PRESENTATION, (byte)SensorType.S_DIMMER, 1);
 
         Assert.Equal((byte)Internal.I_ID_RESPONSE, answer.Msg.Header.Type);
         Assert.Equal("2", answer.getMessageString());
@@ -111,6 +111,8 @@ public class MySensorsTests : IDisposable
         Module temperature = Modules.Instance.ModuleList.Find(m => m.Domain == "MySensors" && m.Address == "N2S0");
         Assert.Equal(Types.DRCMSTemperature, temperature.DeviceType);
         Assert.NotNull(temperature.FindProperty("Sensor.Temperature"));
+        host.Command("set MySensors N2S1 Sensor.DimmerLevel 40");
+        Assert.Equal((byte)DataType.V_DIMMER, node.Receive().Msg.Header.Type);
 
         node.Send(0xFF, Command.C_INTERNAL, (byte)Internal.I_ID_REQUEST, 0xFF);
         node.Send(2, Command.C_PRESENTATION, (byte)SensorType.S_TEMP, 5);
@@ -124,14 +126,14 @@ public class MySensorsTests : IDisposable
         TestHost.AddModule("MySensors", "N3S0", Types.DRCMSTemperature, "Sensor.Temperature");
         TestHost.AddModule("MySensors", "N3S1", Types.DRCMR102, "Sensor.DigitalValue");
 
-        node.Send(3, Command.C_SET, (byte)DataType.V_TEMP, 0, "21.5");
+        node.Send(3, Command.C_SET, (byte)DataType.V_TEMP, 0, "21.5 °C");
         node.Send(3, Command.C_SET, (byte)DataType.V_LIGHT, 1, "7");
         node.Send(3, Command.C_SET, (byte)DataType.V_TEMP, 1, "22");
         node.Send(3, Command.C_INTERNAL, (byte)Internal.I_BATTERY_LEVEL, 0xFF, "55");
 
         Assert.True(TestHost.WaitFor(() => TestHost.Value("MySensors", "N3S1", "Status.Battery") == "55"));
         Assert.Equal("55", TestHost.Value("MySensors", "N3S0", "Status.Battery"));
-        Assert.Equal("21.5", TestHost.Value("MySensors", "N3S0", "Sensor.Temperature"));
+        Assert.Equal("21.5 °C", TestHost.Value("MySensors", "N3S0", "Sensor.Temperature"));
         Assert.Equal("0", TestHost.Value("MySensors", "N3S1", "Sensor.DigitalValue"));
         Assert.Null(TestHost.Value("MySensors", "N3S1", "Sensor.Temperature"));
     }
@@ -168,6 +170,7 @@ public class MySensorsTests : IDisposable
         node.Send(5, Command.C_SET, (byte)DataType.V_LIGHT, 0, "0");
         Assert.True(TestHost.WaitFor(() => TestHost.Value("MySensors", "N5S0", "Sensor.DigitalValue") == "0"));
 
+        host.Command("set MySensors 5S0 Sensor.DigitalValue 1");
         host.Command("set MySensors N5S0 Sensor.DigitalValue 1");
         MyMessage command = node.Receive();
         string printed = TestHost.Capture(() =>

@@ -184,9 +184,8 @@ namespace MySensorsDriver
                         int length = Math.Min((int)Msg.header.Length, MyMessage.MAX_PAYLOAD);
                         byte[] data = new byte[length];
                         Marshal.Copy((IntPtr)dptr, data, 0, length);
-                        // Substring by byte count assumes one char per byte; a multi-byte UTF-8
-                        // sequence decodes to fewer chars and Substring then throws.
-                        ret_str = Encoding.UTF8.GetString(data, 0, data.Length).Substring(0,length);
+                        // The length counts UTF-8 bytes, so a multi-byte character gives one char.
+                        ret_str = Encoding.UTF8.GetString(data, 0, data.Length);
                     }
                     break;
                 case (int)PayloadType.P_BYTE:
@@ -278,15 +277,15 @@ namespace MySensorsDriver
         public unsafe MyMessage Set(string value)
         {
             // Throws on a null value; length is capped at MAX_PAYLOAD (25).
-            Msg.header.Length = (byte)Math.Min(value.Length, MyMessage.MAX_PAYLOAD);
+            byte[] bytes = Encoding.UTF8.GetBytes(value);
+            Msg.header.Length = (byte)Math.Min(bytes.Length, MyMessage.MAX_PAYLOAD);
             Msg.header.PayloadType = (int)PayloadType.P_STRING;
             fixed (byte* ptr = Msg.data)
             {
                 for (byte i = 0; i < Msg.header.Length; i++)
                 {
-                    // Each char is cut to its low byte, so only single-byte characters survive; a
-                    // string longer than 25 chars is truncated.
-                    ptr[i] = (byte)value[i];
+                    // The text goes as UTF-8; one longer than 25 bytes is truncated.
+                    ptr[i] = bytes[i];
                 }
                 // Zero-fills the rest of the buffer including the extra byte, so a shorter string
                 // leaves no stale bytes and the payload stays null-terminated.

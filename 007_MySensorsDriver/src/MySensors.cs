@@ -5,6 +5,7 @@ using System.Xml.Serialization;
 using System.Xml;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Runtime.CompilerServices;
 using SystemLogger;
 using GenericDriver;
 
@@ -196,7 +197,7 @@ namespace MySensorsDriver
             String str;
             if (value == "1")
             {
-                // connect always reports success here.
+                // connect fails only when the radio does not answer.
                 Boolean conn = connect();
                 str = conn ? "1" : "0";
             }
@@ -216,6 +217,7 @@ namespace MySensorsDriver
 
         #region Helpers
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public Boolean SaveConfig()
         {
             Boolean result = false;
@@ -245,7 +247,7 @@ namespace MySensorsDriver
             {
                 // On failure the error is logged and false is returned. Callers that change
                 // settings do not check the result.
-                Logger.Instance.WriteToLog(new LogEntry() { Domain = Domain, Level = Logger.LogLevel.ERROR, Description = ex.Message + "/n" + ex.StackTrace });
+                Logger.Instance.WriteToLog(new LogEntry() { Domain = Domain, Level = Logger.LogLevel.ERROR, Description = ex.Message + "\n" + ex.StackTrace });
             }
 
             return result;
@@ -263,7 +265,7 @@ namespace MySensorsDriver
 
                 try
                 {
-                    // A malformed document is swallowed by the inner catch, and the settings from
+                    // A malformed document is logged by the outer handler, and the settings from
                     // before the call are kept.
                     _settings = (MySensorsSettings)serRead.Deserialize(streamReader);
 
@@ -276,14 +278,14 @@ namespace MySensorsDriver
                         for (Int32 i = 0; i < 256; i++) { _settings.ChildNodeTable[i] = NODE_SENSOR_ID; }
                     } 
                 }
-                catch { }
-
-
-                streamReader.Close();
+                finally
+                {
+                    streamReader.Close();
+                }
             }
             catch (Exception ex)
             {
-                Logger.Instance.WriteToLog(new LogEntry() { Domain = Domain, Level = Logger.LogLevel.ERROR, Description = ex.Message + "/n" + ex.StackTrace });
+                Logger.Instance.WriteToLog(new LogEntry() { Domain = Domain, Level = Logger.LogLevel.ERROR, Description = ex.Message + "\n" + ex.StackTrace });
             }
         }
 
@@ -379,13 +381,15 @@ namespace MySensorsDriver
         #region Worker Thread
         private Boolean connect()
         {
+            if (_isRunning) { return true; }
+
             if (_settings.DebugMode) { Logger.Instance.WriteToLog(new LogEntry() { Domain = Domain, Level = Logger.LogLevel.DEBUG, Description = "MySensors Connect" }); }
 
             // The stop event is reset before the thread starts so the new worker does not see the
             // previous stop signal.
             _stopWaitHandle.Reset();
 
-            begin(_settings.PowerAmplifierLevel, _settings.Channel, _settings.DataRate);
+            if (!begin(_settings.PowerAmplifierLevel, _settings.Channel, _settings.DataRate)) { return false; }
 
             _isRunning = true;
 
@@ -487,7 +491,7 @@ namespace MySensorsDriver
 
             Sensor sensor = getSensor(sendVal.Address);
 
-            Module module = getModule(sensor.NodeId, sensor.SensorId);
+            Module module = sensor != null ? getModule(sensor.NodeId, sensor.SensorId) : null;
 
             if (module != null)
             {
@@ -646,7 +650,7 @@ namespace MySensorsDriver
 
         #region RF24 Mysensors communication
 
-        private void begin(rf24_pa_dbm_e paLevel, Byte channel, rf24_datarate_e dataRate)
+        private Boolean begin(rf24_pa_dbm_e paLevel, Byte channel, rf24_datarate_e dataRate)
         {
             // The gateway is always node 0 at distance 0. It has no parent, so its parent is 0xFF.
             nc.NodeId = GATEWAY_ADDRESS;
@@ -655,7 +659,7 @@ namespace MySensorsDriver
 
             inclusionMode = false;
 
-            setupRadio(paLevel, channel, dataRate);
+            if (!setupRadio(paLevel, channel, dataRate)) { return false; }
 
             // Pipes 0 and 1 both listen on the gateway's own address, which is the base id plus 0.
             openReadingPipe(WRITE_PIPE, _settings.BaseRadioId);
@@ -664,9 +668,11 @@ namespace MySensorsDriver
             startListening();
 
             if (_settings.DebugMode) Logger.Instance.WriteToLog(new LogEntry() { Domain = Domain, Level = Logger.LogLevel.DEBUG, Description = "Mysensors Start driver." });
+
+            return true;
         }
 
-        private void setupRadio(rf24_pa_dbm_e paLevel, Byte channel, rf24_datarate_e dataRate)
+        private Boolean setupRadio(rf24_pa_dbm_e paLevel, Byte channel, rf24_datarate_e dataRate)
         {
             this.Begin();
 
@@ -674,10 +680,7 @@ namespace MySensorsDriver
             {
                 if (_settings.DebugMode) Logger.Instance.WriteToLog(new LogEntry() { Domain = Domain, Level = Logger.LogLevel.DEBUG, Description = "Check wires." });
 
-                while (true)
-                {
-                    //wait here forever.
-                }
+                return false;
             }
 
             setAutoAck(true);
@@ -697,6 +700,8 @@ namespace MySensorsDriver
             // 0xA8A8E1FCFF.
             openReadingPipe(BROADCAST_PIPE, _settings.BaseRadioId + BROADCAST_ADDRESS);
             printDetails();
+
+            return true;
         }
 
         /// <summary>
@@ -1110,6 +1115,9 @@ namespace MySensorsDriver
                     break;
                 case MyMessage.SensorType.S_COVER:
                     deviceType = Module.DeviceTypes.DRCMSCover;
+                    break;
+                case MyMessage.SensorType.S_DIMMER:
+                    deviceType = Module.DeviceTypes.DRCMS501;
                     break;
             }
 
