@@ -46,7 +46,7 @@ namespace EasyIoT.Automation
                 Int32 port = 80;
                 // Each command opens a new connection to port 80 and closes it after one write;
                 // nothing is read back.
-                TcpClient client = new TcpClient(ESP8266_IP_ADDRESS, port);
+                using TcpClient client = new TcpClient(ESP8266_IP_ADDRESS, port);
                 // Translate the passed message into ASCII and store it as a Byte array.
                 Byte[] data = System.Text.Encoding.ASCII.GetBytes(message);
                 // Get a client stream for reading and writing.
