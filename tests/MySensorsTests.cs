@@ -91,6 +91,12 @@ public class MySensorsTests : IDisposable
         restarted.LoadConfig();
         restarted.SaveConfig();
         Assert.Contains("<ChildNodeTable>" + new string('F', 512) + "</ChildNodeTable>", File.ReadAllText(config));
+
+        File.WriteAllText(config, "<MySensorsSettings>");
+        MySensors unreadable = new MySensors();
+        unreadable.LoadConfig();
+        unreadable.SaveConfig();
+        Assert.Contains("<ChildNodeTable>" + new string('F', 512) + "</ChildNodeTable>", File.ReadAllText(config));
     }
 
     [Fact]

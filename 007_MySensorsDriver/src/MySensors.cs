@@ -73,6 +73,8 @@ namespace MySensorsDriver
             // The base address is 40 bits and the low byte holds the node id. With the gateway id
             // 0 this gives 0xA8A8E1FC00; node 5 would be 0xA8A8E1FC05.
             _settings.BaseRadioId = Convert.ToInt64(0xA8A8E1FC00) + (Convert.ToInt64(GATEWAY_ADDRESS));
+            _settings.ChildNodeTable = new Byte[256];
+            for (Int32 i = 0; i < 256; i++) { _settings.ChildNodeTable[i] = NODE_SENSOR_ID; }
             inclusionMode = false;
             _newNodes = new LockedList<String>();
         }
