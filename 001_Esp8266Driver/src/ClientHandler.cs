@@ -67,7 +67,7 @@ namespace Esp8266Driver
                 }
                 _isRunning = false;
                 _stopWaitHandle.Set();
-                _esp.DisconenctNode(NodeId);
+                _esp.DisconnectNode(NodeId);
                 for (int i = 0; _workerTask != null && _workerTask != Thread.CurrentThread && i < 20 && _workerTask.IsAlive; i++)
                 { 
                     Thread.Sleep(50);
@@ -156,7 +156,7 @@ namespace Esp8266Driver
             var sensor = Esp8266.GetSensor(sendVal.Address);
             if (sensor != null)
             {
-                Esp8266Message returnmsg = build(new Esp8266Message(), 0, (byte)Esp8266Message.Command.C_SET,
+                Esp8266Message returnmsg = build(new Esp8266Message(), Esp8266Message.ROUTER_NODE_ID, (byte)Esp8266Message.Command.C_SET,
                     (byte)getDataTypeFromProperty(sendVal), sensor.SensorId, enableAck).Set(sendVal.Value);
                 if (returnmsg.Msg.header.Type == (byte)Esp8266Message.DataType.V_UNDEFINED)
                     return false;
@@ -288,7 +288,7 @@ namespace Esp8266Driver
                             {
                                 for (int j = 0; j < _esp.QueueSend.Count; j++)
                                 {
-                                    val = (DriverPropertyChangedData)_esp.QueueSend[j];
+                                    val = _esp.QueueSend[j];
                                     if (Esp8266.GetSensor(val.Address)?.NodeId == NodeId)
                                     {
                                         _esp.QueueSend.RemoveAt(j);
@@ -323,7 +323,7 @@ namespace Esp8266Driver
                         //Remove invalid data
                         while (msg.Bytemsg.Length > 0)
                         {
-                            if (msg.Bytemsg[0] == 104)
+                            if (msg.Bytemsg[0] == Esp8266Message.START_MSG)
                                 break;
                             else
                                 msg.Bytemsg = msg.Bytemsg.Skip(1).ToArray();
@@ -364,7 +364,7 @@ namespace Esp8266Driver
 
         private void processReceiveMessage()
         {
-            if (msg.Bytemsg.Length >= msg.Msg.Header.Length + 9)
+            if (msg.Bytemsg.Length >= msg.Msg.Header.Length + Esp8266Message.HEADER_SIZE)
             {
                 if (_esp.Settings.DebugMode)
                 {
@@ -380,7 +380,7 @@ namespace Esp8266Driver
                 int used = 1;
                 if (msg.IsCRCOk())
                 {
-                    used = msg.Msg.Header.Length + 9;
+                    used = msg.Msg.Header.Length + Esp8266Message.HEADER_SIZE;
                     byte command = msg.Msg.Header.Command;
                     byte type = msg.Msg.Header.Type;
                     ushort sender = msg.Msg.Header.Sender;
@@ -410,7 +410,7 @@ namespace Esp8266Driver
                         {
                             if (NodeId != msg.Msg.Header.Sender)
                             {
-                                _esp.DisconenctNode(msg.Msg.Header.Sender);
+                                _esp.DisconnectNode(msg.Msg.Header.Sender);
                                 NodeId = msg.Msg.Header.Sender;
                                 _esp.ConnectNode(NodeId);
                             }
@@ -421,7 +421,7 @@ namespace Esp8266Driver
                     //Process internal message
                     if (msg.Msg.Header.Command == (byte)Esp8266Message.Command.C_INTERNAL)
                     {
-                        if (msg.Msg.Header.Type == (byte)Esp8266Message.Internal.I_ID_REQUEST && _esp.InclusionMode && sensor==0xFF)
+                        if (msg.Msg.Header.Type == (byte)Esp8266Message.Internal.I_ID_REQUEST && _esp.InclusionMode && sensor==Esp8266Message.NODE_SENSOR_ID)
                         {
 
                             UInt16 newNodeId = _esp.GetNewNodeId();
@@ -436,8 +436,8 @@ namespace Esp8266Driver
                                     Description = "Receive: RequestId"
                                 });
                             }
-                            write(build(msg, 0, (byte)Esp8266Message.Command.C_INTERNAL, 
-                                (byte)Esp8266Message.Internal.I_ID_RESPONSE, 255, false).Set(newNodeId));
+                            write(build(msg, Esp8266Message.ROUTER_NODE_ID, (byte)Esp8266Message.Command.C_INTERNAL, 
+                                (byte)Esp8266Message.Internal.I_ID_RESPONSE, Esp8266Message.NODE_SENSOR_ID, false).Set(newNodeId));
                         }
                         else if (msg.Msg.Header.Type == (byte)Esp8266Message.Internal.I_PING)
                         {
@@ -450,8 +450,8 @@ namespace Esp8266Driver
                                     Description = "Receive: Ping, nodeId:" + NodeId
                                 });
                             }
-                            write(build(msg, 0, (byte)Esp8266Message.Command.C_INTERNAL, 
-                                (byte)Esp8266Message.Internal.I_PING_RESPONSE, 255, false).Set(""));
+                            write(build(msg, Esp8266Message.ROUTER_NODE_ID, (byte)Esp8266Message.Command.C_INTERNAL, 
+                                (byte)Esp8266Message.Internal.I_PING_RESPONSE, Esp8266Message.NODE_SENSOR_ID, false).Set(""));
                         }
                         else if (command == (byte)Esp8266Message.Command.C_INTERNAL &&
                             type == (byte)Esp8266Message.Internal.I_TIME)
@@ -466,8 +466,8 @@ namespace Esp8266Driver
                                 });
                             }
                             UInt32 currentTime = Convert.ToUInt32(Math.Abs((DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds));
-                            write(build(msg, 0, (byte)Esp8266Message.Command.C_INTERNAL,
-                                (byte)Esp8266Message.Internal.I_TIME, 255, false).Set(currentTime));
+                            write(build(msg, Esp8266Message.ROUTER_NODE_ID, (byte)Esp8266Message.Command.C_INTERNAL,
+                                (byte)Esp8266Message.Internal.I_TIME, Esp8266Message.NODE_SENSOR_ID, false).Set(currentTime));
                         }
                         else if (msg.Msg.Header.Type == (byte)Esp8266Message.Internal.I_BATTERY_LEVEL)
                         {
@@ -502,7 +502,7 @@ namespace Esp8266Driver
                         var module = _esp.GetModule(sender, sensor);
                         if (module != null || _esp.InclusionMode)
                         {
-                            if (sensor != 0xff)
+                            if (sensor != Esp8266Message.NODE_SENSOR_ID)
                             {
                                 if (_esp.Settings.DebugMode)
                                 {
@@ -575,7 +575,7 @@ namespace Esp8266Driver
                                 var mp = module.FindProperty(property);
                                 if (mp != null)
                                 {
-                                    Esp8266Message sendmsg = build(new Esp8266Message(), 0, (byte)Esp8266Message.Command.C_SET,
+                                    Esp8266Message sendmsg = build(new Esp8266Message(), Esp8266Message.ROUTER_NODE_ID, (byte)Esp8266Message.Command.C_SET,
                                         type, sensor, false).Set(mp.Value);
                                     write(sendmsg);
                                 }
@@ -660,7 +660,7 @@ namespace Esp8266Driver
 
         private bool write(Esp8266Message message)
         {
-            Byte len=(byte)(message.Msg.header.Length+9);
+            Byte len=(byte)(message.Msg.header.Length+Esp8266Message.HEADER_SIZE);
             if (_esp.Settings.DebugMode)
             {
                 Logger.Instance.WriteToLog(new LogEntry
@@ -682,18 +682,18 @@ namespace Esp8266Driver
             return true;
         }
 
-        private Esp8266Message build(Esp8266Message msg1, UInt16 sender, byte command,
+        private Esp8266Message build(Esp8266Message message, UInt16 sender, byte command,
             byte type, byte sensor, bool enableAck)
         {
-            msg1.Msg.header.Start = 104;
-            msg1.Msg.header.Version = 2;
-            msg1.Msg.header.Sender = sender;
-            msg1.Msg.header.Command = command;
-            msg1.Msg.header.Type = type;
-            msg1.Msg.header.Sensor = sensor;
-            msg1.Msg.header.RequestAck = enableAck ? (byte)1 : (byte)0;
-            msg1.Msg.header.Ack = 0;
-            return msg1;
+            message.Msg.header.Start = Esp8266Message.START_MSG;
+            message.Msg.header.Version = Esp8266Message.PROTOCOL_VERSION;
+            message.Msg.header.Sender = sender;
+            message.Msg.header.Command = command;
+            message.Msg.header.Type = type;
+            message.Msg.header.Sensor = sensor;
+            message.Msg.header.RequestAck = enableAck ? (byte)1 : (byte)0;
+            message.Msg.header.Ack = 0;
+            return message;
         }
 
         private List<ModuleParameter> getDeviceParameters(byte sensorType)

@@ -5,7 +5,7 @@ using System.Text;
 namespace Esp8266Driver
 {
     /// <summary>
-    /// All Constants and Record Strutures for MyMessage
+    /// All Constants and Record Structures for Esp8266Message
     /// </summary>
     public class Esp8266Message
     {
@@ -82,7 +82,7 @@ namespace Esp8266Driver
         {
             // Length 1 with type 1 (P_BYTE) tells readers to take one payload byte.
             Msg.header.Length = 1;
-            Msg.header.PayloadType = 1;
+            Msg.header.PayloadType = (byte)PayloadType.P_BYTE;
             // Each setter fixes the first payload byte and writes past it through the pointer into
             // the 119-byte payload area.
             fixed (byte* ptr = &Msg.data.FixedElementField)
@@ -97,7 +97,7 @@ namespace Esp8266Driver
         {
             // Type 3 is P_UINT16; getMessageString reads it back from two little-endian bytes.
             Msg.header.Length = 2;
-            Msg.header.PayloadType = 3;
+            Msg.header.PayloadType = (byte)PayloadType.P_UINT16;
             fixed (byte* ptr = &Msg.data.FixedElementField)
             {
                 // Little-endian: 0x1234 is stored as 0x34, 0x12.
@@ -114,7 +114,7 @@ namespace Esp8266Driver
             // 255 and cannot wrap.
             byte[] bytes = Encoding.UTF8.GetBytes(value);
             Msg.header.Length = (byte)(bytes.Length > 119 ? 119 : bytes.Length);
-            Msg.header.PayloadType = 0;
+            Msg.header.PayloadType = (byte)PayloadType.P_STRING;
             fixed (byte* ptr = &Msg.data.FixedElementField)
             {
                 for (byte i = 0; i < Msg.header.Length; i++)
@@ -139,7 +139,7 @@ namespace Esp8266Driver
         {
             // Type 5 is P_ULONG32, read back from four little-endian bytes.
             Msg.header.Length = 4;
-            Msg.header.PayloadType = 5;
+            Msg.header.PayloadType = (byte)PayloadType.P_ULONG32;
             fixed (byte* ptr = &Msg.data.FixedElementField)
             {
                 // Little-endian: 0x11223344 is stored as 0x44, 0x33, 0x22, 0x11.
@@ -181,7 +181,7 @@ namespace Esp8266Driver
             HeaderStruct header = Msg.Header;
             switch (header.PayloadType)
             {
-                case 0:
+                case (byte)PayloadType.P_STRING:
                     fixed (byte* ptr = &Msg.data.FixedElementField)
                     {
                         int textLength = PayloadLength(Msg.header.Length);
@@ -191,14 +191,14 @@ namespace Esp8266Driver
                         result = Encoding.UTF8.GetString(bytes, 0, bytes.Length);
                     }
                     break;
-                case 1:
+                case (byte)PayloadType.P_BYTE:
                     fixed (byte* ptr = &Msg.data.FixedElementField)
                     {
                         byte byteValue = ptr[0];
                         result = byteValue.ToString();
                     }
                     break;
-                case 2:
+                case (byte)PayloadType.P_INT16:
                     fixed (byte* ptr = &Msg.data.FixedElementField)
                     {
                         // The sum is computed as int and the cast reinterprets it as signed: bytes
@@ -206,21 +206,21 @@ namespace Esp8266Driver
                         result = ((short)((ptr[1] << 8) + ptr[0])).ToString();
                     }
                     break;
-                case 3:
+                case (byte)PayloadType.P_UINT16:
                     fixed (byte* ptr = &Msg.data.FixedElementField)
                     {
                         ushort ushortValue = (ushort)((ushort)(ptr[1] << 8) + ptr[0]);
                         result = ushortValue.ToString();
                     }
                     break;
-                case 5:
+                case (byte)PayloadType.P_ULONG32:
                     fixed (byte* ptr = &Msg.data.FixedElementField)
                     {
                         uint uintValue = ((uint)ptr[3] << 24) + ((uint)ptr[2] << 16) + ((uint)ptr[1] << 8) + ptr[0];
                         result = uintValue.ToString();
                     }
                     break;
-                case 4:
+                case (byte)PayloadType.P_LONG32:
                     fixed (byte* ptr = &Msg.data.FixedElementField)
                     {
                         // The shift by 24 moves the top byte into the sign bit, so 0xFF in ptr[3]
@@ -229,7 +229,7 @@ namespace Esp8266Driver
                         result = intValue.ToString();
                     }
                     break;
-                case 7:
+                case (byte)PayloadType.P_FLOAT32:
                     fixed (byte* ptr = &Msg.data.FixedElementField)
                     {
                         int floatLength = PayloadLength(Msg.header.Length);
@@ -395,7 +395,7 @@ namespace Esp8266Driver
             /// command_ack
             /// </summary>
             [FieldOffset(4)]
-            byte command_ack_payoadtype;
+            byte command_ack_payloadtype;
             /// <summary>
             /// inner type
             /// </summary>
@@ -454,9 +454,9 @@ namespace Esp8266Driver
             /// </summary>
             public byte Command
             {
-                get { return (byte)(command_ack_payoadtype & 7); }
+                get { return (byte)(command_ack_payloadtype & 7); }
                 // 248 (0xF8) keeps bits 3-7, so only the 3 command bits (0-2) change.
-                set { command_ack_payoadtype = (byte)((byte)(command_ack_payoadtype & 248) | (value & 7)); }
+                set { command_ack_payloadtype = (byte)((command_ack_payloadtype & 248) | (value & 7)); }
             }
 
             /// <summary>
@@ -464,9 +464,9 @@ namespace Esp8266Driver
             /// </summary>
             public byte RequestAck
             {
-                get { return (byte)((command_ack_payoadtype >> 3) & 1); }
+                get { return (byte)((command_ack_payloadtype >> 3) & 1); }
                 // 247 clears bit 3 only, the request-ack bit.
-                set { command_ack_payoadtype = (byte)((byte)(command_ack_payoadtype & 247) | ((value & 1) << 3)); }
+                set { command_ack_payloadtype = (byte)((command_ack_payloadtype & 247) | ((value & 1) << 3)); }
             }
 
             /// <summary>
@@ -474,9 +474,9 @@ namespace Esp8266Driver
             /// </summary>
             public byte Ack
             {
-                get { return (byte)((command_ack_payoadtype >> 4) & 1); }
+                get { return (byte)((command_ack_payloadtype >> 4) & 1); }
                 // 239 clears bit 4 only, the ack bit.
-                set { command_ack_payoadtype = (byte)((byte)(command_ack_payoadtype & 239) | ((value & 1) << 4)); }
+                set { command_ack_payloadtype = (byte)((command_ack_payloadtype & 239) | ((value & 1) << 4)); }
             }
 
             /// <summary>
@@ -484,10 +484,10 @@ namespace Esp8266Driver
             /// </summary>
             public byte PayloadType
             {
-                get { return (byte)((command_ack_payoadtype >> 5)); }
+                get { return (byte)(command_ack_payloadtype >> 5); }
                 // 31 (0x1F) keeps bits 0-4; the payload type sits in bits 5-7, so values above 7
                 // lose their high bits.
-                set { command_ack_payoadtype = (byte)((byte)(command_ack_payoadtype & 31) | ((value & 7)<<5)); }
+                set { command_ack_payloadtype = (byte)((command_ack_payloadtype & 31) | ((value & 7)<<5)); }
             }
 
             /// <summary>
@@ -531,7 +531,7 @@ namespace Esp8266Driver
         /// Message Structure: Explicit and packed so
         /// it can be used for binary coding messages
         /// </summary>
-        [StructLayout(LayoutKind.Explicit, Pack = 1, Size = (int)(MAX_MESSAGE_LENGTH + 1))]
+        [StructLayout(LayoutKind.Explicit, Pack = 1, Size = MAX_MESSAGE_LENGTH + 1)]
         public struct MessageStruct
         {
 
@@ -544,7 +544,7 @@ namespace Esp8266Driver
             /// <summary>
             /// data: 119 Bytes Data
             /// </summary>
-            [FieldOffset((int)HEADER_SIZE)]
+            [FieldOffset(HEADER_SIZE)]
             public payload data;
 
             /// <summary>
@@ -566,7 +566,7 @@ namespace Esp8266Driver
             /// <summary>
             /// Structure of payload
             /// </summary>
-            [StructLayout(LayoutKind.Sequential, Pack = 1, Size = (int)(MAX_MESSAGE_LENGTH +1 - HEADER_SIZE))]
+            [StructLayout(LayoutKind.Sequential, Pack = 1, Size = MAX_MESSAGE_LENGTH + 1 - HEADER_SIZE)]
             [System.Runtime.CompilerServices.UnsafeValueType]
             public unsafe struct payload
             {
@@ -578,7 +578,7 @@ namespace Esp8266Driver
             /// <summary>
             /// Structure of message data
             /// </summary>
-            [StructLayout(LayoutKind.Sequential, Pack = 1, Size = (int)(MAX_MESSAGE_LENGTH + 1))]
+            [StructLayout(LayoutKind.Sequential, Pack = 1, Size = MAX_MESSAGE_LENGTH + 1)]
             [System.Runtime.CompilerServices.UnsafeValueType]
             public unsafe struct message
             {

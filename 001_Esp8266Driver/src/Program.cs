@@ -135,7 +135,7 @@ namespace Esp8266Driver
 
         public string SetDebugMode(string mode)
         {
-            Settings.DebugMode = (mode == "1" ? 1 : 0) != 0 ? true : false;
+            Settings.DebugMode = mode == "1";
             SaveConfig();
             if (!Settings.DebugMode)
             {
@@ -243,7 +243,7 @@ namespace Esp8266Driver
             {
                 for (int i = this.ClientList.Count - 1; i >= 0; i--)
                 {
-                    ClientHandler value = (ClientHandler)this.ClientList[i];
+                    ClientHandler value = this.ClientList[i];
                     value.StopRead();
                 }
             }
@@ -286,7 +286,7 @@ namespace Esp8266Driver
                 {
                     for (int i = 0; i < this.ClientList.Count; i++)
                     {
-                        ClientHandler current = (ClientHandler)this.ClientList[i];
+                        ClientHandler current = this.ClientList[i];
                         if (current.isTimeout())
                         {
                             current.StopRead();
@@ -432,7 +432,7 @@ namespace Esp8266Driver
                 {
                     for (int i = 0; i < this.ClientList.Count; i++)
                     {
-                        ClientHandler current = (ClientHandler)this.ClientList[i];
+                        ClientHandler current = this.ClientList[i];
                         if (sensor.NodeId == current.NodeId)
                         {
                             current.SignalSend();
@@ -1147,7 +1147,7 @@ namespace Esp8266Driver
             }
         }
 
-        public void DisconenctNode(uint nodeId)
+        public void DisconnectNode(uint nodeId)
         {
             foreach (var module in GenericDriver.Modules.Instance.ModuleList)
             {
