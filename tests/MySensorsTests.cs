@@ -157,7 +157,7 @@ public class MySensorsTests : IDisposable
         MyMessage time = node.Receive();
         node.Send(4, Command.C_INTERNAL, (byte)Internal.I_TIME, 0xFF, version: 1);
 
-        Assert.Equal((byte)Command.C_SET, value.Msg.Header.Commad);
+        Assert.Equal((byte)Command.C_SET, value.Msg.Header.Command);
         Assert.Equal((byte)DataType.V_LIGHT, value.Msg.Header.Type);
         Assert.Equal(4, value.Msg.Header.Destination);
         Assert.Equal("1", value.getMessageString());
@@ -185,7 +185,7 @@ public class MySensorsTests : IDisposable
             Thread.Sleep(300);
         });
 
-        Assert.Equal((byte)Command.C_SET, command.Msg.Header.Commad);
+        Assert.Equal((byte)Command.C_SET, command.Msg.Header.Command);
         Assert.Equal((byte)DataType.V_LIGHT, command.Msg.Header.Type);
         Assert.Equal(5, command.Msg.Header.Destination);
         Assert.Equal("1", command.getMessageString());

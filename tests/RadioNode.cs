@@ -24,7 +24,7 @@ sealed class RadioNode : IDisposable
         message.Msg.header.Sender = sender;
         message.Msg.header.Destination = 0;
         message.Msg.header.Version = version;
-        message.Msg.header.Commad = (byte)command;
+        message.Msg.header.Command = (byte)command;
         message.Msg.header.Type = type;
         message.Msg.header.Sensor = sensor;
         message.Set(value);

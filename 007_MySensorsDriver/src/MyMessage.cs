@@ -59,7 +59,7 @@ namespace MySensorsDriver
                 set { version_length = (byte)((version_length & 0x07) +((value & 0x1F) << 3)); }
             }
 
-            public byte Commad
+            public byte Command
             {
                 get { return (byte)(command_ack_payload & 0x07); }
                 set { command_ack_payload = (byte)((command_ack_payload & 0xF8) + (value & 0x07)); }
@@ -124,7 +124,7 @@ namespace MySensorsDriver
         {
             [FieldOffset(0)]
             public HeaderStruct header;
-            [FieldOffset(7)]
+            [FieldOffset(HEADER_SIZE)]
             public fixed byte data[MAX_PAYLOAD + 1];
 
             [FieldOffset(0)]
@@ -211,7 +211,7 @@ namespace MySensorsDriver
                     fixed (byte* dptr = Msg.data)
                     {
                         UInt16 i;
-                        i = (UInt16)(((ushort)(*(dptr + 1)) << 8)+ *dptr);
+                        i = (UInt16)((*(dptr + 1) << 8)+ *dptr);
                         ret_str = i.ToString();
                     }
                     break;

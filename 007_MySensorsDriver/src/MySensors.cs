@@ -72,7 +72,7 @@ namespace MySensorsDriver
             _settings.DebugMode = true;
             // The base address is 40 bits and the low byte holds the node id. With the gateway id
             // 0 this gives 0xA8A8E1FC00; node 5 would be 0xA8A8E1FC05.
-            _settings.BaseRadioId = Convert.ToInt64(0xA8A8E1FC00) + (Convert.ToInt64(GATEWAY_ADDRESS));
+            _settings.BaseRadioId = 0xA8A8E1FC00 + GATEWAY_ADDRESS;
             _settings.ChildNodeTable = new Byte[256];
             for (Int32 i = 0; i < 256; i++) { _settings.ChildNodeTable[i] = NODE_SENSOR_ID; }
             inclusionMode = false;
@@ -91,7 +91,7 @@ namespace MySensorsDriver
         public String SetDebugMode(String mode)
         {
             // Any value other than "1" turns debug logging off.
-            _settings.DebugMode = mode == "1" ? true : false;
+            _settings.DebugMode = mode == "1";
 
             SaveConfig();
 
@@ -595,9 +595,9 @@ namespace MySensorsDriver
                 message.Msg.header.Destination = sensor.NodeId;
                 message.Msg.header.Sensor = sensor.SensorId;
                 message.Msg.header.Sender = nc.NodeId;
-                message.Msg.header.Commad = SET_VARIABLE_VALUE;
+                message.Msg.header.Command = SET_VARIABLE_VALUE;
                 message.Msg.header.RequestAck = (enableAck ? (Byte)1 : (Byte)0);
-                message.Msg.header.Ack = (Byte)0;
+                message.Msg.header.Ack = 0;
 
                 result = sendRoute(message);
             }
@@ -632,14 +632,14 @@ namespace MySensorsDriver
         {
             Sensor result = null;
 
-            Int32 nodeId = address.IndexOf("N"), sensorId = address.IndexOf("S");
+            Int32 n = address.IndexOf("N"), s = address.IndexOf("S");
 
-            if (nodeId != -1 && sensorId != -1)
+            if (n != -1 && s != -1)
             {
                 // Assumes the address starts with "N", so the node digits run from index 1 to just
                 // before "S".
-                String nId = address.Substring(1, sensorId - 1);
-                String sId = address.Substring(sensorId + 1, address.Length - sensorId - 1);
+                String nId = address.Substring(1, s - 1);
+                String sId = address.Substring(s + 1, address.Length - s - 1);
                 Byte node = 0, sensor = 0;
                 Byte.TryParse(nId, out node);
                 Byte.TryParse(sId, out sensor);
@@ -733,21 +733,21 @@ namespace MySensorsDriver
                 {
                     Domain = Domain,
                     Level = Logger.LogLevel.DEBUG,
-                    Description = "Read: " + msg.Msg.Header.Sender + "-" + msg.Msg.Header.Last + "-" + msg.Msg.Header.Destination + " s=" + msg.Msg.Header.Sensor + ",c=" + msg.Msg.Header.Commad + ",t=" + msg.Msg.Header.Type + ",pt=" + msg.Msg.Header.PayloadType + ",l=" + msg.Msg.Header.Length + ":" + msg.getMessageString()
+                    Description = "Read: " + msg.Msg.Header.Sender + "-" + msg.Msg.Header.Last + "-" + msg.Msg.Header.Destination + " s=" + msg.Msg.Header.Sensor + ",c=" + msg.Msg.Header.Command + ",t=" + msg.Msg.Header.Type + ",pt=" + msg.Msg.Header.PayloadType + ",l=" + msg.Msg.Header.Length + ":" + msg.getMessageString()
                 });
             }
 
             #region Message Received Logic
             // Frames from a different protocol version are dropped before any header field is
             // used.
-            if (msg.Msg.Header.Version != 2)
+            if (msg.Msg.Header.Version != MyMessage.PROTOCOL_VERSION)
             {
                 if (_settings.DebugMode) { Logger.Instance.WriteToLog(new LogEntry() { Domain = Domain, Level = Logger.LogLevel.DEBUG, Description = "Version mismatch" }); }
 
                 return false;
             }
 
-            Byte commad = msg.Msg.Header.Commad;
+            Byte command = msg.Msg.Header.Command;
             Byte type = msg.Msg.Header.Type;
             Byte sender = msg.Msg.Header.Sender;
             Byte last = msg.Msg.Header.Last;
@@ -755,7 +755,7 @@ namespace MySensorsDriver
             Byte sensor = msg.Msg.Header.Sensor;
 
             //check if is from internal node
-            if (commad == INTERNAL && type == I_FIND_PARENT)
+            if (command == INTERNAL && type == I_FIND_PARENT)
             {
                 Random rand = new Random();
 
@@ -773,13 +773,13 @@ namespace MySensorsDriver
                 return false;
             }
 
-            if (commad == INTERNAL && type == I_TIME)
+            if (command == INTERNAL && type == I_TIME)
             {
                 // Replies with whole seconds since 1970-01-01 UTC. For example, 1 000 000 000 s
                 // corresponds to 2001-09-09 01:46:40 UTC.
-                UInt32 l = Convert.ToUInt32(Math.Abs((DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds));
+                UInt32 currentTime = Convert.ToUInt32(Math.Abs((DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds));
 
-                msg = build(msg, nc.NodeId, sender, NODE_SENSOR_ID, INTERNAL, I_TIME, false).Set(l);
+                msg = build(msg, nc.NodeId, sender, NODE_SENSOR_ID, INTERNAL, I_TIME, false).Set(currentTime);
 
                 sendWrite(sender, msg, false);
 
@@ -787,7 +787,7 @@ namespace MySensorsDriver
             }
 
             //check if an id request
-            if (commad == INTERNAL && type == I_ID_REQUEST)
+            if (command == INTERNAL && type == I_ID_REQUEST)
             {
                 if (_settings.DebugMode) { Logger.Instance.WriteToLog(new LogEntry() { Domain = Domain, Level = Logger.LogLevel.DEBUG, Description = "Requesr for new node Id" }); }
 
@@ -823,7 +823,7 @@ namespace MySensorsDriver
             // ignored.
             if (destination == nc.NodeId)
             {
-                if (commad == INTERNAL)
+                if (command == INTERNAL)
                 {
                     if (type == I_BATTERY_LEVEL)
                     {
@@ -845,7 +845,7 @@ namespace MySensorsDriver
                         }
                     }
                 }
-                else if (commad == PRESENTATION)
+                else if (command == PRESENTATION)
                 {
                     Module module = getModule(sender, sensor);
 
@@ -897,7 +897,7 @@ namespace MySensorsDriver
                         }
                     }
                 }
-                else if (commad == SET_VARIABLE_VALUE)
+                else if (command == SET_VARIABLE_VALUE)
                 {
                     // Values are accepted only from registered modules, even while inclusion is
                     // open.
@@ -914,7 +914,7 @@ namespace MySensorsDriver
                         if (_settings.DebugMode) { Logger.Instance.WriteToLog(new LogEntry() { Domain = Domain, Level = Logger.LogLevel.ERROR, Description = "Rx: invalid node id. Node:" + sender + " ,sensor:" + sensor }); }
                     }
                 }
-                else if (commad == REQ)
+                else if (command == REQ)
                 {
                     Module module = getModule(sender, sensor);
 
@@ -957,18 +957,18 @@ namespace MySensorsDriver
         }
 
         /// <summary>
-        /// Rewrites the header of msg1 in place and returns the shared msg field. Every caller here
+        /// Rewrites the header of message in place and returns the shared msg field. Every caller here
         /// passes that same instance, so the result is the message just built.
         /// </summary>
-        private MyMessage build(MyMessage msg1, Byte sender, Byte destination, Byte sensor, Byte command, Byte type, Boolean enableAck)
+        private MyMessage build(MyMessage message, Byte sender, Byte destination, Byte sensor, Byte command, Byte type, Boolean enableAck)
         {
-            msg1.Msg.header.Sender = sender;
-            msg1.Msg.header.Destination = destination;
-            msg1.Msg.header.Sensor = sensor;
-            msg1.Msg.header.Type = type;
-            msg1.Msg.header.Commad = command;
-            msg1.Msg.header.RequestAck = enableAck ? (Byte)1 : (Byte)0;
-            msg1.Msg.header.Ack = (Byte)0;
+            message.Msg.header.Sender = sender;
+            message.Msg.header.Destination = destination;
+            message.Msg.header.Sensor = sensor;
+            message.Msg.header.Type = type;
+            message.Msg.header.Command = command;
+            message.Msg.header.RequestAck = enableAck ? (Byte)1 : (Byte)0;
+            message.Msg.header.Ack = 0;
 
             return msg;
         }
@@ -982,7 +982,7 @@ namespace MySensorsDriver
             Byte length = message.Msg.header.Length;
             // Last is set to the gateway id so the receiver records the gateway as its neighbour.
             message.Msg.header.Last = nc.NodeId;
-            message.Msg.header.Version = 2;
+            message.Msg.header.Version = MyMessage.PROTOCOL_VERSION;
 
             stopListening();
 
@@ -990,7 +990,7 @@ namespace MySensorsDriver
 
             // The frame is a 7-byte header plus the payload, capped at the 32-byte radio limit. A
             // 4-byte payload gives 11 bytes; a 30-byte payload gives 32.
-            Boolean sent = write(message.MessageToByteArray(), (Byte)Math.Min(32, 7 + length), broadcast);
+            Boolean sent = write(message.MessageToByteArray(), (Byte)Math.Min(MyMessage.MAX_MESSAGE_LENGTH, MyMessage.HEADER_SIZE + length), broadcast);
 
             startListening();
 
@@ -1000,7 +1000,7 @@ namespace MySensorsDriver
                 {
                     Domain = Domain,
                     Level = Logger.LogLevel.DEBUG,
-                    Description = "Send: " + message.Msg.Header.Sender + "-" + message.Msg.Header.Last + "-" + next + "-" + message.Msg.Header.Destination + "s=" + message.Msg.Header.Sensor + ",c=" + message.Msg.Header.Commad + ",t=" + message.Msg.Header.Type + ",pt=" + message.Msg.Header.PayloadType + ",l=" + message.Msg.Header.Length + ",st=" + (sent ? "ok" : "fail") + ":" + message.getMessageString()
+                    Description = "Send: " + message.Msg.Header.Sender + "-" + message.Msg.Header.Last + "-" + next + "-" + message.Msg.Header.Destination + "s=" + message.Msg.Header.Sensor + ",c=" + message.Msg.Header.Command + ",t=" + message.Msg.Header.Type + ",pt=" + message.Msg.Header.PayloadType + ",l=" + message.Msg.Header.Length + ",st=" + (sent ? "ok" : "fail") + ":" + message.getMessageString()
                 });
             }
 
@@ -1140,9 +1140,9 @@ namespace MySensorsDriver
             {
                 // Every module address of this driver must contain "S", otherwise the Substring
                 // length becomes negative and throws.
-                var o = Modules.Instance.ModuleList.Find(mc => mc.Domain.Equals(this.Domain) && mc.Address.Substring(1, mc.Address.IndexOf("S") - 1).Equals(newNodeId.ToString()));
+                var module = Modules.Instance.ModuleList.Find(mc => mc.Domain.Equals(this.Domain) && mc.Address.Substring(1, mc.Address.IndexOf("S") - 1).Equals(newNodeId.ToString()));
 
-                if (o == null) { break; }
+                if (module == null) { break; }
 
                 newNodeId++;
             }
@@ -1162,7 +1162,7 @@ namespace MySensorsDriver
         {
             if (DriverPropertyChangedEvent != null)
             {
-                if (message.Msg.Header.Commad == SET_VARIABLE_VALUE)
+                if (message.Msg.Header.Command == SET_VARIABLE_VALUE)
                 {
                     //get module
                     Module module = getModule(message.Msg.Header.Sender, message.Msg.Header.Sensor);
@@ -1551,7 +1551,7 @@ namespace MySensorsDriver
                         if (_settings.DebugMode) { Logger.Instance.WriteToLog(new LogEntry() { Domain = Domain, Level = Logger.LogLevel.ERROR, Description = "Error messageReceived, module not found. Module:" + message.Msg.Header.Sender + " ,SenderId:" + message.Msg.Header.Sensor }); }
                     }
                 }
-                else if(message.Msg.Header.Commad == INTERNAL)
+                else if(message.Msg.Header.Command == INTERNAL)
                 {
                     if(message.Msg.Header.Type == I_BATTERY_LEVEL)
                     {
@@ -1561,11 +1561,11 @@ namespace MySensorsDriver
                         {
                             if (m.Domain.Equals(Domain) && m.Address.IndexOf("N") == 0)
                             {
-                                Int32 sensorId = m.Address.IndexOf("S");
+                                Int32 s = m.Address.IndexOf("S");
 
-                                if (sensorId != -1)
+                                if (s != -1)
                                 {
-                                    String nodeId = m.Address.Substring(1, sensorId - 1);
+                                    String nodeId = m.Address.Substring(1, s - 1);
 
                                     //Write value
                                     if (nodeId.Equals(message.Msg.Header.Sender.ToString()))
