@@ -7,9 +7,9 @@ namespace EasyIoT.Automation
 	{
 		public void Setup()
 		{
-            GenericDriver.ModuleParameter 기기 = base.ModuleHelper.GetProperty("Virtual", "N19S0", "Sensor.DigitalValue");
+            GenericDriver.ModuleParameter digitalValue = base.ModuleHelper.GetProperty("Virtual", "N19S0", "Sensor.DigitalValue");
             // Comparison result is discarded; only the string "1" counts as on.
-            _ = 기기.Value == "1";
+            _ = digitalValue.Value == "1";
 		}
 
 		public void Run()
